@@ -169,7 +169,7 @@ public class JobTests
         string home=Home();
         Directory.CreateDirectory(home);
         File.WriteAllText(Path.Combine(home,"Profile"),"");
-        Assert.IsAssignableFrom<IOException>(Open(home,(window,web)=>Assert.True(false,"the window was shown")));
+        Assert.IsAssignableFrom<IOException>(Open(home,(window,web)=>Assert.Fail("the window was shown")));
     }
 
     [Fact]
