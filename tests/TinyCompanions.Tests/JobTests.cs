@@ -136,8 +136,12 @@ public class JobTests
 
     static bool Until(Func<bool> condition)
     {
-        for(int i=0;i<100 && !condition();i++)Thread.Sleep(100);
-        return condition();
+        for(int i=0;i<100;i++)
+        {
+            if(condition())return true;
+            Thread.Sleep(100);
+        }
+        return false;
     }
 
     [Fact]
@@ -252,7 +256,7 @@ public class JobTests
             Func<FormBorderStyle> border=()=>On(window,()=>window.FormBorderStyle);
             Rectangle screen=On(window,()=>Screen.FromControl(window).Bounds),normal=bounds();
             // The window manager places a new window a moment after it is shown.
-            Assert.True(Until(()=>{Rectangle last=normal;normal=bounds();return normal==last;}));
+            Assert.True(Until(()=>{Rectangle last=normal;Thread.Sleep(300);normal=bounds();return normal==last;}));
             On(window,()=>web.PagePostMessage("windowed"));
             Assert.Equal(FormBorderStyle.Sizable,border());
             Assert.Equal(normal,bounds());
