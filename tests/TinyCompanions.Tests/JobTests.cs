@@ -247,6 +247,14 @@ public class JobTests
         }));
     }
 
+    // Waits until the window manager has stopped moving the window, and returns where it stays.
+    static Rectangle Steady(Func<Rectangle> bounds)
+    {
+        Rectangle now=bounds(),last;
+        Assert.True(Until(()=>{last=now;Thread.Sleep(300);now=bounds();return now==last;}));
+        return now;
+    }
+
     [Fact]
     public void PageTogglesFullscreen()
     {
@@ -254,9 +262,8 @@ public class JobTests
         {
             Func<Rectangle> bounds=()=>On(window,()=>window.Bounds);
             Func<FormBorderStyle> border=()=>On(window,()=>window.FormBorderStyle);
-            Rectangle screen=On(window,()=>Screen.FromControl(window).Bounds),normal=bounds();
             // The window manager places a new window a moment after it is shown.
-            Assert.True(Until(()=>{Rectangle last=normal;Thread.Sleep(300);normal=bounds();return normal==last;}));
+            Rectangle screen=On(window,()=>Screen.FromControl(window).Bounds),normal=Steady(bounds);
             On(window,()=>web.PagePostMessage("windowed"));
             Assert.Equal(FormBorderStyle.Sizable,border());
             Assert.Equal(normal,bounds());
@@ -270,7 +277,7 @@ public class JobTests
             // maximised window reads as Normal there; its maximised bounds show the state instead.
             On(window,()=>window.WindowState=FormWindowState.Maximized);
             Assert.True(Until(()=>bounds()!=normal));
-            Rectangle maximized=bounds();
+            Rectangle maximized=Steady(bounds);
             On(window,()=>web.PagePostMessage("fullscreen"));
             Assert.True(Until(()=>bounds()==screen));
             On(window,()=>web.PagePostMessage("windowed"));
