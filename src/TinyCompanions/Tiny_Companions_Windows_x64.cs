@@ -90,11 +90,11 @@ namespace TinyCompanions
             };
             // The loader folder is named after Release.Sdk, so loader files for different browser
             // SDKs never overwrite each other.
-            string engine=Path.Combine(home,"Runtime",Release.Sdk);
-            Directory.CreateDirectory(engine);
+            string loaderFolder=Path.Combine(home,"Runtime",Release.Sdk);
+            Directory.CreateDirectory(loaderFolder);
             foreach(string file in new[]{"WebView2Loader.dll","LICENSE.txt","NOTICE.txt"})
-                EnsureRuntimeFile(engine,file);
-            return OpenGame(home,engine);
+                EnsureRuntimeFile(loaderFolder,file);
+            return OpenGame(home,loaderFolder);
         }
 
         /// <summary>
@@ -102,9 +102,9 @@ namespace TinyCompanions
         /// compilation, so those types resolve only after the handler above is registered.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static Form OpenGame(string home,string engine)
+        static Form OpenGame(string home,string loaderFolder)
         {
-            return new GameWindow(home,engine);
+            return new GameWindow(home,loaderFolder);
         }
 
         internal static Stream Resource(string name)
@@ -174,11 +174,11 @@ namespace TinyCompanions
         internal Func<string,bool> Confirm;
         internal Func<string,string> ChooseExport;
 
-        internal GameWindow(string home,string engine)
+        internal GameWindow(string home,string loaderFolder)
         {
             // The loader path has to be set before any CoreWebView2Environment is created, which
             // happens later in OnShown.
-            CoreWebView2Environment.SetLoaderDllFolderPath(engine);
+            CoreWebView2Environment.SetLoaderDllFolderPath(loaderFolder);
             profile=Path.Combine(home,"Profile");
             Text="Tiny Companions";
             Confirm=message=>MessageBox.Show(this,message,Text,MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)==DialogResult.Yes;

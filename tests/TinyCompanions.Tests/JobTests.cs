@@ -89,18 +89,18 @@ public class JobTests
     [Fact]
     public void StartWritesTheRuntimeFilesAndLoadsTheGame()
     {
-        string home=Home(),engine=Path.Combine(home,"Runtime",Release.Sdk);
-        Directory.CreateDirectory(engine);
+        string home=Home(),loaderFolder=Path.Combine(home,"Runtime",Release.Sdk);
+        Directory.CreateDirectory(loaderFolder);
         byte[] changed=Program.Bytes("NOTICE.txt");
         changed[0]^=1;
-        File.WriteAllBytes(Path.Combine(engine,"NOTICE.txt"),changed);
+        File.WriteAllBytes(Path.Combine(loaderFolder,"NOTICE.txt"),changed);
         string source=null,title=null;
         Assert.Null(Open(home,(window,web)=>On(window,()=>{source=web.Source;title=window.Text;})));
         Assert.Equal(GameFiles.Start,source);
         Assert.Equal("Tiny Companions",title);
         foreach(string file in new[]{"WebView2Loader.dll","LICENSE.txt","NOTICE.txt"})
-            Assert.Equal(Program.Bytes(file),File.ReadAllBytes(Path.Combine(engine,file)));
-        Assert.Empty(Directory.GetFiles(engine,"*.tmp"));
+            Assert.Equal(Program.Bytes(file),File.ReadAllBytes(Path.Combine(loaderFolder,file)));
+        Assert.Empty(Directory.GetFiles(loaderFolder,"*.tmp"));
     }
 
     /// <summary>Runs a copy of Main in an AppDomain of its own, as a second process would.</summary>
